@@ -81,16 +81,14 @@ namespace DucomentManagerInstaller.Tests
         private static string[] MonitorLog(string dir, int lines)
         {
             var logPath = Path.Combine(dir, "BackendMonitor.log");
-            for (var i = 0; i < 100; i++)
+            // The monitor is not waited on by the installer, so its log is polled briefly.
+            var log = new string[0];
+            for (var i = 0; i < 100 && log.Length < lines; i++)
             {
-                var log = File.Exists(logPath) ? File.ReadAllLines(logPath) : new string[0];
-                if (log.Length >= lines)
-                {
-                    return log;
-                }
                 Thread.Sleep(100);
+                log = File.Exists(logPath) ? File.ReadAllLines(logPath) : log;
             }
-            return File.Exists(logPath) ? File.ReadAllLines(logPath) : new string[0];
+            return log;
         }
 
         [Fact]
@@ -108,7 +106,7 @@ namespace DucomentManagerInstaller.Tests
                     Read(dir, module, "/configuration/connectionStrings/add[@name='DMBaseEntities4SqlLite']/@connectionString"));
                 var server = Read(dir, module, "/configuration/connectionStrings/add[@name='DMBaseEntities4SqlServer']/@connectionString");
                 Assert.StartsWith("metadata=res://*/DMBaseEntities4SqlServer.csdl", server);
-                Assert.EndsWith(";Initial Catalog=DocumentManagerBase", server.Substring(0, server.IndexOf(";Persist", StringComparison.Ordinal)));
+                Assert.Contains(";Initial Catalog=DocumentManagerBase;Persist Security Info=True;", server);
                 Assert.EndsWith("MultipleActiveResultSets=True\"", server);
                 Assert.Equal("ftp://203.0.113.10:21/", Read(dir, module, "/configuration/appSettings/add[@key='FtpUrl']/@value"));
                 Assert.Equal("FTP_PASSWORD_PLACEHOLDER", Read(dir, module, "/configuration/appSettings/add[@key='FtpPwd']/@value"));
