@@ -210,9 +210,10 @@ namespace DucomentManagerInstaller
         public override void Uninstall(IDictionary savedState)
         {
             string strPath = Context.Parameters["targetdir"];
-            // The monitor is unregistered before base.Uninstall runs. The process is not waited
-            // on.
+            // The monitor is unregistered before base.Uninstall runs, and is waited on so that its
+            // files are not removed while it runs.
             Process proc = Process.Start(strPath + @"/BackendMonitor.exe", "/uninstall");
+            proc.WaitForExit();
             // Login startup is removed even when it was never added, because DeleteStartup
             // tolerates a missing entry.
             DeleteStartup();
@@ -259,7 +260,7 @@ namespace DucomentManagerInstaller
             xmlDoc.Save(configFilePath);
         }
 
-        private static void PersistFTP(string configFilePath)
+        private void PersistFTP(string configFilePath)
         {
             var xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
@@ -271,8 +272,11 @@ namespace DucomentManagerInstaller
                 if (node.Attributes != null) node.Attributes["value"].InnerXml = @"ftp://203.0.113.10:21/";
 
             node = xmlDoc.SelectSingleNode("/configuration/appSettings/add[@key='?']".Replace("?", "FtpPwd"));
-            if (node != null)
-                if (node.Attributes != null) node.Attributes["value"].InnerXml = @"FTP_PASSWORD_PLACEHOLDER";
+            // The password is the setup's ftppwd parameter, so none is held in this code. Without
+            // it the file keeps its own value.
+            string ftpPwd = Context.Parameters["ftppwd"];
+            if (node != null && ftpPwd != null)
+                if (node.Attributes != null) node.Attributes["value"].Value = ftpPwd;
             xmlDoc.Save(configFilePath);
         }
 

@@ -98,7 +98,9 @@ namespace DucomentManagerInstaller.Tests
             File.WriteAllText(Path.Combine(dir, "Login.exe.config"), "<configuration><appSettings /></configuration>");
             File.WriteAllText(Path.Combine(dir, "loginTag"), "");
 
-            NewInstaller(dir, "0").Install(new Hashtable());
+            var installer = NewInstaller(dir, "0");
+            installer.Context.Parameters["ftppwd"] = "p&ss";
+            installer.Install(new Hashtable());
 
             foreach (var module in Modules.Where(m => m != "Login"))
             {
@@ -109,7 +111,7 @@ namespace DucomentManagerInstaller.Tests
                 Assert.Contains(";Initial Catalog=DocumentManagerBase;Persist Security Info=True;", server);
                 Assert.EndsWith("MultipleActiveResultSets=True\"", server);
                 Assert.Equal("ftp://203.0.113.10:21/", Read(dir, module, "/configuration/appSettings/add[@key='FtpUrl']/@value"));
-                Assert.Equal("FTP_PASSWORD_PLACEHOLDER", Read(dir, module, "/configuration/appSettings/add[@key='FtpPwd']/@value"));
+                Assert.Equal("p&ss", Read(dir, module, "/configuration/appSettings/add[@key='FtpPwd']/@value"));
             }
             Assert.Equal(dir + "/template.xls", Read(dir, "ContactInfoManagement", "/configuration/appSettings/add[@key='ContacterTemplate']/@value"));
             Assert.Equal("", Read(dir, "DocumentImport", "/configuration/appSettings/add[@key='ContacterTemplate']/@value"));
