@@ -81,7 +81,7 @@ namespace DucomentManagerInstaller.Tests
         private static string[] MonitorLog(string dir, int lines)
         {
             var logPath = Path.Combine(dir, "BackendMonitor.log");
-            // The monitor is not waited on by the installer, so its log is polled briefly.
+            // Install does not wait on the monitor, so its log is polled briefly.
             var log = new string[0];
             for (var i = 0; i < 100 && log.Length < lines; i++)
             {
