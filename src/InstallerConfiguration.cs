@@ -188,7 +188,7 @@ namespace DucomentManagerInstaller
 
 
             // This call is not waited on, so Install continues while the monitor registers itself.
-            Process proc = Process.Start(targetdir + @"/BackendMonitor.exe", "/install");
+            Process.Start(targetdir + @"/BackendMonitor.exe", "/install");
 
             // Only the exact value "1" enables login startup. Any other value or an absent value
             // leaves the Run key untouched.
