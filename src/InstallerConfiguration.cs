@@ -280,17 +280,17 @@ namespace DucomentManagerInstaller
             xmlDoc.Save(configFilePath);
         }
 
-        private void PersisitAppSetting(string configFilePath, string sectionName, string configValue)
+        private void PersisitAppSetting(string configFilePath, string keyName, string configValue)
         {
             var xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
             xmlDoc.Load(configFilePath);
-            XmlNode node = xmlDoc.SelectSingleNode("/configuration/appSettings/add[@key='?']".Replace("?", sectionName));
+            XmlNode node = xmlDoc.SelectSingleNode("/configuration/appSettings/add[@key='?']".Replace("?", keyName));
             // Unlike the other Persist methods, a missing key here aborts the install with a
             // message naming the file and key.
             if (node == null)
             {
-                throw new ArgumentException("File: " + configFilePath + ". Can not find <add key='" + sectionName + "' value=/> configuration item.");
+                throw new ArgumentException("File: " + configFilePath + ". Can not find <add key='" + keyName + "' value=/> configuration item.");
             }
             if (node.Attributes != null) node.Attributes["value"].InnerXml = configValue;
             xmlDoc.Save(configFilePath);
